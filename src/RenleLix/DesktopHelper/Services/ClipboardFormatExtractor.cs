@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 namespace RenleLix.DesktopHelper.Services;
 
 public sealed record ClipboardFormatEntry(
-    uint Id,
+    uint FormatId,
     string Name,
     long Size,
     bool IsOfficeCandidate,
     string TextPreview,
-    string Base64);
+    string DataBase64);
 
 public sealed record WordClipboardCaptureResult(
     bool Success,
